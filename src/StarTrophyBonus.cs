@@ -100,7 +100,7 @@ namespace StarTrophyBonus
         private void OnDestroy()
         {
             // Removes this plugin's patches so GenerateDropList runs unmodified after unload.
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(PluginGuid);
             harmony = null;
         }
 
