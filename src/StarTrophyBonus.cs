@@ -152,14 +152,13 @@ namespace StarTrophyBonus
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void Initialize(string guid, string name, string version)
         {
-            ConfigSync sync = new ConfigSync(guid)
+            configSync = new ConfigSync(guid)
             {
                 DisplayName = name,
                 CurrentVersion = version,
                 MinimumRequiredVersion = version,
                 ModRequired = true
             };
-            configSync = sync;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
